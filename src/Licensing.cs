@@ -52,7 +52,8 @@ public static class Licensing
     });
 
     static LicenceStatus _status = new(LicenceState.Trial, "");
-    static long _statusAt;
+    // Far enough back that the first read always asks the client, even in the first minute after boot.
+    static long _statusAt = -60_000;
 
     /// <summary>The current licence state, re-read at most once a minute.</summary>
     public static LicenceStatus Status

@@ -230,7 +230,7 @@ public sealed class Flyout : Window
         var tools = new StackPanel { Orientation = Orientation.Horizontal };
         if (engine.Cfg.SplitCalls)   // only with the app-calls switch on
             tools.Children.Add(Kit.IconBtn("\uE717", d.IsCalls ? "Used for calls" : "Use for calls",
-                () => engine.SwitchTo(d.Row.Id, Role.Calls, transient: true),
+                () => engine.SwitchTo(d.Row.Id, Role.Calls, announce: true),
                 d.IsCalls ? Kit.Accent : Kit.Faint, size: 30));
         // A negative LockVolume means no lock; zero or more shows the lock icon with that
         // percentage.
@@ -264,7 +264,7 @@ public sealed class Flyout : Window
         }
         else btn.Children.Add(name);
         // Clicking the current default does nothing, so no switch is repeated.
-        btn.MouseLeftButtonUp += (_, _) => { if (!d.IsDefault) engine.SwitchTo(d.Row.Id, transient: true); };
+        btn.MouseLeftButtonUp += (_, _) => { if (!d.IsDefault) engine.SwitchTo(d.Row.Id, announce: true); };
 
         var percent = Kit.T(d.Volume.ToString(), 12.5, Kit.Dim);
         percent.Width = 30;

@@ -153,10 +153,11 @@ public static class Kit
 
     public static Action<string> Navigate = null!;
 
-    public static TextBlock T(string text, double size = 13, Brush? fg = null, bool bold = false, bool wrap = false) => new()
+    public static TextBlock T(string text, double size = 13, Brush? fg = null, bool bold = false, bool wrap = false, bool italic = false) => new()
     {
         Text = text, FontSize = size, Foreground = fg ?? Fg,
         FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
+        FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
         TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis,
         TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
     };

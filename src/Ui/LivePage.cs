@@ -68,11 +68,11 @@ public sealed class DevicesPage : LivePage
       var panel = new StackPanel();
       if (rows.Count == 0)
       {
-        panel.Children.Add(T(flow == Flow.Output ? "No playback device has been seen yet." : "No microphone has been seen yet.", 12.5, Faint));
+        panel.Children.Add(T(flow == Flow.Playback ? "No playback device has been seen yet." : "No microphone has been seen yet.", 12.5, Faint));
       }
       // Each device except the first gets a separator rule above it.
       for (var i = 0; i < rows.Count; i++) panel.Children.Add(Device(rows[i], i > 0));
-      body.Add(Titled(flow == Flow.Output ? "Playback devices" : "Recording devices", panel));
+      body.Add(Titled(flow == Flow.Playback ? "Playback devices" : "Recording devices", panel));
     }
     Content = Stack(14, body.ToArray());
   }
@@ -128,7 +128,7 @@ public sealed class DevicesPage : LivePage
     if (view.Connected)
     {
       // Only a connected device can be tested. A disconnected one can only be forgotten.
-      controls.Add(row.Flow == Flow.Output ? Btn("Test sound", () => E.TestSound(row.Id)) : Btn("Check level", () => { E.MeasureInput(row.Id, true); App.OpenFlyout(0); }));
+      controls.Add(row.Flow == Flow.Playback ? Btn("Test sound", () => E.TestSound(row.Id)) : Btn("Check level", () => { E.MeasureInput(row.Id, true); App.OpenFlyout(0); }));
     }
     else controls.Add(Btn("Forget", () => E.Forget(row.Id)));
     var line = Line2(controls.ToArray());

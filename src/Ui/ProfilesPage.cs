@@ -30,14 +30,14 @@ public sealed class ProfilesPage : LivePage
         var list = new StackPanel();
         foreach (var p in E.Profiles)
         {
-            var glyph = Kit.Glyph(p.Icon == "" ? "\uE8FD" : Icons.For(p.Icon), 20, Kit.Accent);
+            var glyph = Kit.Glyph(p.Icon == "" ? "\uE8FD" : Icons.For(p.Icon, 0, Flow.Playback), 20, Kit.Accent);
             glyph.Width = 40;
             var row = Kit.Bar(Kit.Stack(2,
                     Kit.T(p.Name, 14.5, null, true),
                     Kit.T(Summary(p), 12, Kit.Dim, wrap: true)),
                 null,
                 Kit.Btn("Apply", () => E.Apply(p.Id)),
-                Kit.Btn("Edit", () => Edit(p.Id), subtle: true));
+                Kit.Btn("Edit", () => Edit(p.Id), ghost: true));
             DockPanel.SetDock(glyph, Dock.Left);
             row.Children.Insert(0, glyph);
             if (list.Children.Count > 0)
@@ -56,7 +56,7 @@ public sealed class ProfilesPage : LivePage
             _editing = p;
             Render();
         });
-        var undo = Kit.Btn($"Put it back how it was", () => { E.Undo(); Render(); }, subtle: true);
+        var undo = Kit.Btn($"Put it back how it was", () => { E.Undo(); Render(); }, ghost: true);
         // Undo is only enabled when there is something to put back.
         undo.IsEnabled = E.CanUndo;
 
@@ -113,8 +113,8 @@ public sealed class ProfilesPage : LivePage
 
         var icon = new Picker(160);
         icon.SetOptions(Icons.Choices.Select((c, i) => (i == 0 ? "Plain" : c.Label, (long)i)),
-            Math.Max(0, Array.FindIndex(Icons.Choices, c => c.Name == p.Icon)));
-        icon.Picked += v => p.Icon = Icons.Choices[(int)v].Name;
+            Math.Max(0, Array.FindIndex(Icons.Choices, c => c.Key == p.Icon)));
+        icon.Picked += v => p.Icon = Icons.Choices[(int)v].Key;
 
         List<UIElement> devices = [Kit.Row(
             Kit.Field("Playback device", DevicePicker(Flow.Playback, p.Playback, v => p.Playback = v)),
@@ -217,7 +217,7 @@ public sealed class ProfilesPage : LivePage
             App.ApplyHotkeys();
             Render();
         });
-        var refresh = Kit.Btn("Fill from how things are now", () => { E.Capture(p); Render(); }, subtle: true);
+        var refresh = Kit.Btn("Fill from how things are now", () => { E.Capture(p); Render(); }, ghost: true);
         var del = Kit.Btn("Delete", () =>
         {
             // Id 0 marks a profile never saved, so deleting it just closes the editor with no
@@ -228,7 +228,7 @@ public sealed class ProfilesPage : LivePage
             _editing = null;
             App.ApplyHotkeys();
             Render();
-        }, subtle: true);
+        }, ghost: true);
 
         return Kit.Detail(p.Id == 0 ? "New profile" : "Edit profile", () => { _editing = null; Render(); },
             Kit.Line2(Kit.Field("Name", name), Kit.Field("Icon", icon), Kit.Field("Shortcut", new HotkeyBox(p.Key, () => { }))),
