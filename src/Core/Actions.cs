@@ -176,9 +176,10 @@ public sealed class Rule
 public sealed class Backup
 {
     /// <summary>
-    /// Import turns away any file whose App is not "Fader", so this marks a Fader backup.
+    /// Import turns away any file whose App is not "Fader", so this marks a Fader backup. Required,
+    /// so a file that does not name it is not taken for one by the default.
     /// </summary>
-    public string App { get; set; } = "Fader";
+    [System.Text.Json.Serialization.JsonRequired] public string App { get; set; } = "Fader";
     public int Format { get; set; } = 1;
     public string Exported { get; set; } = "";
     public Settings Settings { get; set; } = new();

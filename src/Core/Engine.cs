@@ -139,6 +139,11 @@ public sealed partial class Engine
     {
         // Unmute before clearing Running, because the release reads the live devices while the
         // flag still says they are Fader's.
+        if (Running)
+            // Release clears the stored rows; the rows held here are cleared too, so Flush and the
+            // next start do not mute these apps again.
+            foreach (var app in _apps.Values.Where(a => a.Muted && Cfg.AppsMutedByFader.Contains(a.Exe)))
+            { app.Muted = false; _dirtyApps.Add(app.Exe); }
         List<string> released = Running ? ReleaseMutes() : [];
         Running = false;
         _cap = 0;
