@@ -155,12 +155,13 @@ public sealed class SimAudio : IAudioSystem
         if (d is null) return false;
         // Always issued, exactly as the real path issues it whether or not the reading has changed.
         Calls.Add($"volume {deviceId} {(int)Math.Round(volume * 100)}");
-        // A change under 0.0005 counts as no change and raises no event, so only real moves notify
-        // listeners; the call is still recorded above.
-        if (Math.Abs(d.Volume - volume) < 0.0005f) return true;
         // Clamped to 0..1, while the recorded call shows the value as asked, for example 1.2
         // recorded as 120.
-        d.Volume = Math.Clamp(volume, 0, 1);
+        var v = Math.Clamp(volume, 0, 1);
+        // A change under 0.0005 counts as no change and raises no event, so only real moves notify
+        // listeners; the call is still recorded above.
+        if (Math.Abs(d.Volume - v) < 0.0005f) return true;
+        d.Volume = v;
         Raise(AudioChange.DeviceVolume, deviceId);
         return true;
     }
@@ -183,8 +184,9 @@ public sealed class SimAudio : IAudioSystem
         var s = _sessions.FirstOrDefault(x => x.Key == key);
         if (s is null) return false;
         // Session setters record nothing in Calls, unlike the device setters.
-        if (Math.Abs(s.Volume - volume) < 0.0005f) return true;
-        s.Volume = Math.Clamp(volume, 0, 1);
+        var v = Math.Clamp(volume, 0, 1);
+        if (Math.Abs(s.Volume - v) < 0.0005f) return true;
+        s.Volume = v;
         Raise(AudioChange.SessionVolume, key);
         return true;
     }

@@ -100,8 +100,8 @@ public sealed partial class Engine
         }
         _undo = snap;
         // Only rules set to put things back keep the snapshot for End; Undo can still use it
-        // either way.
-        if (rule.Revert) _ruleSnaps[rule.Id] = snap;
+        // either way. A run before End, such as a second copy of the app, keeps the first one.
+        if (rule.Revert) _ruleSnaps.TryAdd(rule.Id, snap);
     }
 
     void End(Rule rule, string why)

@@ -77,7 +77,7 @@ public sealed class ProcessWatch : IDisposable
         // subscribes twice nor announces again.
         if (!set.Add(pid)) return;
 
-        Process p;
+        Process? p = null;
         try
         {
             p = Process.GetProcessById(pid);
@@ -94,8 +94,10 @@ public sealed class ProcessWatch : IDisposable
         }
         catch (Exception e) when (e is ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception)
         {
-            // The pid is dropped again on failure, so a vanished process is not counted as alive.
+            // The pid is dropped again on failure, so a vanished process is not counted as alive, and
+            // a process that could not be watched (an elevated one) is let go.
             set.Remove(pid);
+            p?.Dispose();
             return;
         }
 

@@ -28,7 +28,7 @@ public class RuleTests
         {
             case "device-connected": r.Audio.Plug("usb", Flow.Playback, "USB"); end = () => r.Audio.Unplug("usb"); break;
             case "device-disconnected": r.Audio.Unplug("usb"); break;
-            case "app-started": e.OnAppStarted("Game.exe", 4242); end = () => e.OnAppClosed("game.exe"); break;
+            case "app-started": e.OnAppStarted("Game.exe", 4242); e.OnAppStarted("game.exe", 4243); end = () => e.OnAppClosed("game.exe"); break; // a second copy first
             case "app-closed": e.OnAppClosed("game.exe"); break;
             case "time": r.Now = r.At("23:00"); e.CheckTime(); end = () => { r.Now = r.At("07:00").AddDays(1); e.CheckTime(); }; break;
             case "lock": e.OnLock(true); end = () => e.OnLock(false); break;
