@@ -165,6 +165,8 @@ public sealed partial class Engine
             return false;
         }
         if (roles.Contains(Role.Default)) BecameDefault(d);
+        // Push to talk owns a newly chosen microphone too.
+        if (d.Flow == Flow.Recording && Cfg.PushToTalk) SetMic(!_pttOpen, announce: false);
         if (announce)
         {
             // Read the device again: BecameDefault may have changed its volume.
@@ -232,6 +234,8 @@ public sealed partial class Engine
     public bool SetDeviceMute(string id, bool muted)
     {
         if (!Running || Live(id) is not { } d) return false;
+        // A device already muted by the user stays the user's mute, which Release does not open.
+        if (muted && d.Muted) return true;
         if (!Audio.SetMute(d.Id, muted)) return false;
         NoteMute(d.Id, muted);
         return true;
@@ -635,8 +639,8 @@ public sealed partial class Engine
             Log.Write("Disconnected: " + name);
             // A device that has gone is no longer Fader's to unmute.
             Cfg.MutedByFader.RemoveAll(x => x.Equals(id, StringComparison.OrdinalIgnoreCase));
-            // Rules that fired when it connected put things back.
-            foreach (var r in _rules.Where(x => x.Trigger == "device-connected" && x.Target.Equals(id, StringComparison.OrdinalIgnoreCase)))
+            // Rules that fired when it connected put things back, the last run first.
+            foreach (var r in _rules.Where(x => x.Trigger == "device-connected" && x.Target.Equals(id, StringComparison.OrdinalIgnoreCase)).Reverse().ToList())
                 End(r, name + " disconnected");
             Fire("device-disconnected", id, name + " disconnected");
         }
@@ -651,6 +655,8 @@ public sealed partial class Engine
                 // picked another device.
                 if (was != null && !now.Contains(was) && Cfg.FallBack) now2 = FallBack(flow, role, was, now2);
                 _known[(flow, role)] = now2;
+                // Push to talk holds a microphone Windows picked as well.
+                if (flow == Flow.Recording && Cfg.PushToTalk) SetMic(!_pttOpen, announce: false);
                 // Same path as a user switch, so a lock, a remembered level and the ceiling apply
                 // to a default Windows picked as well.
                 if (role == Role.Default && Live(now2) is { } d) BecameDefault(d);

@@ -129,8 +129,8 @@ public sealed partial class Engine
         if (!Running) return;
         exe = exe.ToLowerInvariant();
         var why = (_apps.TryGetValue(exe, out var app) ? app.Name : Pretty(exe)) + " closed";
-        // Rules fired by the start get their put-back when the app closes.
-        foreach (var rule in _rules.Where(r => r.Trigger == "app-started" && r.Target.Equals(exe, StringComparison.OrdinalIgnoreCase)).ToList())
+        // Rules fired by the start get their put-back when the app closes, the last run first.
+        foreach (var rule in _rules.Where(r => r.Trigger == "app-started" && r.Target.Equals(exe, StringComparison.OrdinalIgnoreCase)).Reverse().ToList())
             End(rule, why);
         Fire("app-closed", exe, why);
     }
@@ -143,7 +143,8 @@ public sealed partial class Engine
             Fire("lock", "", "Windows locked");
             return;
         }
-        foreach (var rule in _rules.Where(r => r.Trigger == "lock").ToList())
+        // The last run first, so each snapshot puts back what was there before its own rule.
+        foreach (var rule in _rules.Where(r => r.Trigger == "lock").Reverse().ToList())
             End(rule, "Windows unlocked");
     }
 

@@ -157,6 +157,10 @@ public class DeviceTests
         Assert.True(e.Talking);
         e.PttUp();
         Assert.True(r.Muted("mic"));
+        r.Audio.Plug("hs", Flow.Recording, "Headset", 5);
+        e.SwitchTo("hs"); // a newly chosen mic is held too
+        Assert.True(r.Muted("hs"));
+        e.SwitchTo("mic");
 
         e.Stop();
         Assert.False(r.Muted("mic"));
@@ -203,6 +207,7 @@ public class DeviceTests
         r.Audio.OutsideVolume("mic", 0.5f, false); // the user opened it: no longer Fader's mute
         r.Audio.OutsideVolume("mic", 0.5f, true);
         r.Audio.OutsideVolume("hp", 0.5f, true);
+        e.SetMic(true); // already the user's mute: muting it again does not make it Fader's
         e.SetAppMute("game.exe", true);
         Assert.Equal(["Speakers", "game.exe"], r.OnWindow(e.Stop));
         Assert.Equal((false, true, true), (r.Muted("spk"), r.Muted("mic"), r.Muted("hp")));

@@ -19,6 +19,7 @@ public class RuleTests
         e.SaveProfile(phones);
         var target = trigger.StartsWith("device") ? "usb" : trigger.StartsWith("app") ? "game.exe" : "";
         e.SaveRule(new Rule { Trigger = trigger, Target = target, Action = action, ProfileId = phones.Id, Revert = true });
+        if (trigger == "lock") e.SaveRule(new Rule { Trigger = "lock", Action = "mute", Revert = true }); // put back last first
         Assert.Equal(trigger.StartsWith("app"), e.WatchedApps().Contains("game.exe"));
 
         string State() => $"{r.Default()} {r.Muted("spk")} {r.Muted("mic")}";
