@@ -234,7 +234,8 @@ public sealed partial class Engine
     public bool SetDeviceMute(string id, bool muted)
     {
         if (!Running || Live(id) is not { } d) return false;
-        // A device already muted by the user stays the user's mute, which Release does not open.
+        // A device already muted keeps whoever's mute it was, so a mute the user made is not taken
+        // for Fader's and opened by Release.
         if (muted && d.Muted) return true;
         if (!Audio.SetMute(d.Id, muted)) return false;
         NoteMute(d.Id, muted);
