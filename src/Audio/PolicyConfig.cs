@@ -116,8 +116,8 @@ public sealed partial class PolicyConfig : IDisposable
             // Calls use the communications role; everything else the console and multimedia roles.
             foreach (int one in role == Role.Calls ? new[] { 2 } : new[] { 0, 1 })
             {
-                int one_try = _policy.SetDefaultEndpoint(deviceId, one);
-                if (one_try < 0) result = one_try;
+                int hr = _policy.SetDefaultEndpoint(deviceId, one);
+                if (hr < 0) result = hr;
             }
             // A success clears the previous refusal, so the Status tab does not keep showing an
             // old error.
@@ -244,8 +244,8 @@ public sealed partial class PolicyConfig : IDisposable
             // stream under.
             foreach (int one in new[] { 0, 1, 2 })
             {
-                int one_try = Set(_factory, pid, flow, one, deviceId);
-                if (one_try < 0) result = one_try;
+                int hr = Set(_factory, pid, flow, one, deviceId);
+                if (hr < 0) result = hr;
             }
             if (result >= 0) { Refusal = ""; return true; }
             Log.Write($"SetPersistedDefaultAudioEndpoint refused for process {pid}: 0x{result:X8}");

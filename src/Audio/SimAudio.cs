@@ -249,13 +249,13 @@ public sealed class SimAudio : IAudioSystem
         var moved = false;
         // Every session of that exe moves, not only the one whose pid was given; ToList lets the
         // loop change _sessions.
-        foreach (var group in _sessions.Where(x => x.Exe == s.Exe && x.DeviceId != target).ToList())
+        foreach (var old in _sessions.Where(x => x.Exe == s.Exe && x.DeviceId != target).ToList())
         {
-            _sessions.Remove(group);
+            _sessions.Remove(old);
             // A moved session gets a new key, as a new session does on its new endpoint, so
             // holders of the old key lose it.
-            _sessions.Add(new AppSession { Key = $"sim-{++_nextKey}", Pid = group.Pid, Exe = group.Exe,
-                Path = group.Path, DeviceId = target, Volume = group.Volume, Muted = group.Muted, Active = group.Active });
+            _sessions.Add(new AppSession { Key = $"sim-{++_nextKey}", Pid = old.Pid, Exe = old.Exe,
+                Path = old.Path, DeviceId = target, Volume = old.Volume, Muted = old.Muted, Active = old.Active });
             moved = true;
         }
         if (moved) Raise(AudioChange.Sessions);

@@ -47,8 +47,8 @@ public sealed class Tone : IDisposable
     /// <summary>The waveOut index whose endpoint id is this one, or -1.</summary>
     public static unsafe int IndexOf(string endpointId)
     {
-        // i holds the device count and n the index; a device whose id query fails is skipped.
-        for (int i = waveOutGetNumDevs(), n = 0; n < i; n++)
+        // A device whose id query fails is skipped.
+        for (int count = waveOutGetNumDevs(), n = 0; n < count; n++)
         {
             nint size = 0;
             // The size query writes the byte count of the id string, including its terminator,

@@ -405,12 +405,12 @@ public sealed partial class Engine
         {
             // Read only when the app is first seen, so the version file is not read again on every
             // listing.
-            var size = path == "" ? "" : Describe(path);
+            var described = path == "" ? "" : Describe(path);
             row = new AppRow
             {
                 Exe = exe,
                 Path = path,
-                Name = exe == "system sounds" ? "System sounds" : size != "" ? size : Pretty(exe),
+                Name = exe == "system sounds" ? "System sounds" : described != "" ? described : Pretty(exe),
             };
             _apps[exe] = row;
             _dirtyApps.Add(exe);
@@ -649,18 +649,18 @@ public sealed partial class Engine
         foreach (var flow in Enum.GetValues<Flow>())
             foreach (var role in Enum.GetValues<Role>())
             {
-                var now2 = Audio.DefaultId(flow, role);
+                var current = Audio.DefaultId(flow, role);
                 var was = _known.GetValueOrDefault((flow, role));
-                if (string.Equals(now2, was, StringComparison.OrdinalIgnoreCase)) continue;
+                if (string.Equals(current, was, StringComparison.OrdinalIgnoreCase)) continue;
                 // Fallback only when the previous default is now gone, not when the user or an app
                 // picked another device.
-                if (was != null && !now.Contains(was) && Cfg.FallBack) now2 = FallBack(flow, role, was, now2);
-                _known[(flow, role)] = now2;
+                if (was != null && !now.Contains(was) && Cfg.FallBack) current = FallBack(flow, role, was, current);
+                _known[(flow, role)] = current;
                 // Push to talk holds a microphone Windows picked as well.
                 if (flow == Flow.Recording && Cfg.PushToTalk) SetMic(!_pttOpen, announce: false);
                 // Same path as a user switch, so a lock, a remembered level and the ceiling apply
                 // to a default Windows picked as well.
-                if (role == Role.Default && Live(now2) is { } d) BecameDefault(d);
+                if (role == Role.Default && Live(current) is { } d) BecameDefault(d);
             }
     }
 

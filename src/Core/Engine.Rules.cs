@@ -31,7 +31,7 @@ public sealed partial class Engine
     }
 
     /// <summary>A rule in words, for the rule list.</summary>
-    public string Describe2(Rule r)
+    public string DescribeRule(Rule r)
     {
         var when = r.Trigger switch
         {
@@ -95,7 +95,7 @@ public sealed partial class Engine
         // first.
         if (!ok)
         {
-            Log.Write("Rule \"" + Describe2(rule) + "\" could not run: its profile no longer exists.");
+            Log.Write("Rule \"" + DescribeRule(rule) + "\" could not run: its profile no longer exists.");
             return;
         }
         _undo = snap;

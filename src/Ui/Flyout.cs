@@ -155,18 +155,18 @@ public sealed class Flyout : Window
         // With no bars there is nothing to paint, so the peak query is skipped.
         if (engine is null || !engine.Running || _bars.Count == 0) return;
         var peaks = engine.Audio.Peaks();
-        foreach (var (device, bar) in _bars)
+        foreach (var (key, bar) in _bars)
         {
             // App bars are keyed "app:" plus the exe and have no peak of their own; they show the
             // loudest of the app's sessions, e.g. sessions at 0.2 and 0.7 give 0.7. An app with no
             // sessions shows 0.
-            if (_appKeys.TryGetValue(device, out var sessions))
+            if (_appKeys.TryGetValue(key, out var sessions))
             {
                 float pk = 0;
                 foreach (var s in sessions) pk = Math.Max(pk, peaks.GetValueOrDefault(s));
                 bar.Peak = pk;
             }
-            else bar.Peak = peaks.GetValueOrDefault(device);
+            else bar.Peak = peaks.GetValueOrDefault(key);
         }
     }
 

@@ -217,7 +217,7 @@ public static class Kit
     public static Grid Row(params UIElement[] kids) => Row(14, null, kids);
 
     /// <summary>Children in a line, in order (the headline chip row).</summary>
-    public static StackPanel Line2(params object[] parts)
+    public static StackPanel Inline(params object[] parts)
     {
         var s = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var p in parts)

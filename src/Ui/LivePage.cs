@@ -131,7 +131,7 @@ public sealed class DevicesPage : LivePage
       controls.Add(row.Flow == Flow.Playback ? Btn("Test sound", () => E.TestSound(row.Id)) : Btn("Check level", () => { E.MeasureInput(row.Id, true); App.OpenFlyout(0); }));
     }
     else controls.Add(Btn("Forget", () => E.Forget(row.Id)));
-    var line = Line2(controls.ToArray());
+    var line = Inline(controls.ToArray());
     line.Margin = new Thickness(88, 8, 0, 0);
     var stack = new StackPanel { Margin = new Thickness(0, rule ? 12 : 0, 0, 0) };
     if (rule) stack.Children.Add(new Border { Height = 1, Background = Line, Margin = new Thickness(0, 0, 0, 12) });

@@ -66,7 +66,7 @@ public sealed class ProfilesPage : LivePage
                   "all in one go. Apply one here, from the flyout, with a shortcut, or by a rule. Anything a profile leaves " +
                   "empty is left alone.", 12.5, Kit.Dim, wrap: true),
             Kit.Titled("Profiles", list),
-            Kit.Line2(create, undo, E.CanUndo ? "Before: " + E.UndoLabel : ""),
+            Kit.Inline(create, undo, E.CanUndo ? "Before: " + E.UndoLabel : ""),
         };
         if (_editing is { } ed)
         {
@@ -95,15 +95,15 @@ public sealed class ProfilesPage : LivePage
     Picker DevicePicker(Flow flow, string? current, Action<string?> pick)
     {
         var devices = E.DeviceList(flow);
-        var pick0 = new Picker(260);
+        var picker = new Picker(260);
         // Option values are list index plus one so 0 can mean "Leave as it is" (null). A saved id
         // that no longer appears gives FindIndex -1, which plus one selects 0, so a missing device
         // shows as "Leave as it is".
-        pick0.SetOptions(devices.Select((d, i) => (d.Name + (d.Connected ? "" : " (not connected)"), (long)i + 1))
+        picker.SetOptions(devices.Select((d, i) => (d.Name + (d.Connected ? "" : " (not connected)"), (long)i + 1))
             .Prepend(("Leave as it is", 0)),
             current is null ? 0 : devices.FindIndex(d => d.Row.Id.Equals(current, StringComparison.OrdinalIgnoreCase)) + 1);
-        pick0.Picked += v => pick(v == 0 ? null : devices[(int)v - 1].Row.Id);
-        return pick0;
+        picker.Picked += v => pick(v == 0 ? null : devices[(int)v - 1].Row.Id);
+        return picker;
     }
 
     Border Editor(Profile p)
@@ -138,7 +138,7 @@ public sealed class ProfilesPage : LivePage
         foreach (var (id, v) in p.Volumes.ToList())
         {
             var n = Kit.Number(v, 0, 100, x => p.Volumes[id] = x, 56);
-            vols.Children.Add(Kit.Line2(Kit.T(E.NameOf(id)), n, "%", Kit.Link("Remove", () => { p.Volumes.Remove(id); Render(); })));
+            vols.Children.Add(Kit.Inline(Kit.T(E.NameOf(id)), n, "%", Kit.Link("Remove", () => { p.Volumes.Remove(id); Render(); })));
             ((FrameworkElement)vols.Children[^1]).Margin = new Thickness(0, 0, 0, 6);
         }
         // Devices already in Volumes are filtered out, so a device can't be added twice. Both
@@ -184,7 +184,7 @@ public sealed class ProfilesPage : LivePage
                 bits.Add(route);
             }
             bits.Add(Kit.Link("Remove", () => { p.Apps.Remove(app); Render(); }));
-            apps.Children.Add(Kit.Line2(bits.ToArray()));
+            apps.Children.Add(Kit.Inline(bits.ToArray()));
             ((FrameworkElement)apps.Children[^1]).Margin = new Thickness(0, 0, 0, 6);
         }
         // System entries and apps already in the profile are left out, matched by exe name, so
@@ -231,12 +231,12 @@ public sealed class ProfilesPage : LivePage
         }, ghost: true);
 
         return Kit.Detail(p.Id == 0 ? "New profile" : "Edit profile", () => { _editing = null; Render(); },
-            Kit.Line2(Kit.Field("Name", name), Kit.Field("Icon", icon), Kit.Field("Shortcut", new HotkeyBox(p.Key, () => { }))),
+            Kit.Inline(Kit.Field("Name", name), Kit.Field("Icon", icon), Kit.Field("Shortcut", new HotkeyBox(p.Key, () => { }))),
             Kit.Stack(10, devices.ToArray()),
             Kit.Field("Device volumes", vols, "Set when the profile is applied. Only devices that are connected at that moment are changed."),
             Kit.Field("Apps", apps, "Each app's volume, mute and device. They are also remembered for the next time the app starts."),
-            Kit.Line2(Kit.Field("Microphone", mic), Kit.Field("Volume ceiling, % (0 for none)", cap,
+            Kit.Inline(Kit.Field("Microphone", mic), Kit.Field("Volume ceiling, % (0 for none)", cap,
                 "For quiet hours: playback stays at or below this until another profile is applied.")),
-            Kit.Bar(Kit.Line2(save, refresh, del), note));
+            Kit.Bar(Kit.Inline(save, refresh, del), note));
     }
 }

@@ -40,7 +40,7 @@ public sealed class RulesPage : LivePage
 			tickBox.Margin = new Thickness(0, 0, 10, 0);
 			tickBox.VerticalAlignment = VerticalAlignment.Center;
 
-			var summary = Kit.T(E.Describe2(rule), 13.5, rule.Enabled ? Kit.Fg : Kit.Dim, false, true);
+			var summary = Kit.T(E.DescribeRule(rule), 13.5, rule.Enabled ? Kit.Fg : Kit.Dim, false, true);
 			summary.VerticalAlignment = VerticalAlignment.Center;
 			// Edit works on a deep copy made by a JSON round trip, so unsaved changes never touch
 			// the listed rule; the Id is set again after the copy so Save updates this rule
@@ -64,7 +64,7 @@ public sealed class RulesPage : LivePage
 			Kit.T("Rules apply a profile by themselves. Every automatic change shows a short confirmation, and \"Put it back how it was\" in the notification-area menu undoes the last one.",
 				12.5, Kit.Dim, false, true),
 			Kit.Titled("Rules", list),
-			Kit.Line2(Kit.Btn("Add a rule", () => { _editing = new Rule { ProfileId = E.Profiles.FirstOrDefault()?.Id ?? 0 }; Render(); }, false))
+			Kit.Inline(Kit.Btn("Add a rule", () => { _editing = new Rule { ProfileId = E.Profiles.FirstOrDefault()?.Id ?? 0 }; Render(); }, false))
 		};
 
 		// The changes Fader makes on its own, with no rule behind them.
@@ -135,7 +135,7 @@ public sealed class RulesPage : LivePage
 				var f = Kit.AskOpen("Programs", "exe");
 				if (f != null) exe.Text = Path.GetFileName(f).ToLowerInvariant();
 			}, true);
-			fields.Add(Kit.Field("Program's file name", Kit.Line2(exe, browse), "For example zoom.exe or ms-teams.exe."));
+			fields.Add(Kit.Field("Program's file name", Kit.Inline(exe, browse), "For example zoom.exe or ms-teams.exe."));
 		}
 		else if (r.Trigger == "time")
 		{
@@ -201,12 +201,12 @@ public sealed class RulesPage : LivePage
 
 		var rows = new List<UIElement>
 		{
-			Kit.Line2(fields.ToArray()),
+			Kit.Inline(fields.ToArray()),
 			Kit.Field("Do this", act),
 		};
 		if (back != "")
 			rows.Add(Tick(back, r.Revert, v => r.Revert = v));
-		rows.Add(Kit.Bar(Kit.Line2(save), note));
+		rows.Add(Kit.Bar(Kit.Inline(save), note));
 
 		// The heading relies on Id 0 marking a rule that has never been saved.
 		return Kit.Detail(r.Id == 0 ? "New rule" : "Edit rule", () => { _editing = null; Render(); }, rows.ToArray());

@@ -80,7 +80,7 @@ public sealed class SettingsPage : LivePage
             Kit.Titled("Start-up", Kit.Stack(8, startup,
                 Kit.T("Fader waits in the notification area. It needs no administrator rights and uses no Windows service.", 12, Kit.Faint, false, true))),
             Kit.Titled("Back up and move", Kit.Stack(10,
-                Kit.Bar(Kit.Line2(
+                Kit.Bar(Kit.Inline(
                     Kit.Btn("Export my profiles", () => Kit.Say(_note, App.Window.ExportAll(null), false), true),
                     Kit.Btn("Import…", Import, true)), _note),
                 Kit.T("The export holds profiles, rules, device names and order, remembered apps and shortcuts. Importing replaces what is here. Devices are matched by Windows' identity for them, so on another PC the names apply only to the same devices.", 12, Kit.Faint, false, true))),
