@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Fader.Core;
 using Fader.Ui;
 using Mint.Client;
 
@@ -107,13 +108,13 @@ public sealed class MainWindow : Window
     void BuildPages()
     {
         if (_pages.Count > 0) return;
-        Add("Devices", "\uE772", new DevicesPage());
-        Add("Apps", "\uE71D", new AppsPage());
-        Add("Profiles", "\uE8FD", new ProfilesPage());
-        Add("Rules", "\uE945", new RulesPage());
-        Add("Shortcuts", "\uE765", new ShortcutsPage());
-        Add("Settings", "\uE713", new SettingsPage());
-        Add("Licence", "\uE8D7", new LicencePage());
+        Add("Devices", Icons.Devices, new DevicesPage());
+        Add("Apps", Icons.App, new AppsPage());
+        Add("Profiles", Icons.Profile, new ProfilesPage());
+        Add("Rules", Icons.Rules, new RulesPage());
+        Add("Shortcuts", Icons.Keyboard, new ShortcutsPage());
+        Add("Settings", Icons.Settings, new SettingsPage());
+        Add("Licence", Icons.Key, new LicencePage());
     }
 
     /// <summary>The app's logo at the given size.</summary>

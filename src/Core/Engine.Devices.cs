@@ -124,12 +124,12 @@ public sealed partial class Engine
         if (!Running) return false;
         if (Live(id) is not { } d)
         {
-            Say(new Notice("\uE7BA", NameOf(id) + " is not connected", "Nothing was changed.", -1, false, Warn: true));
+            Say(new Notice(Icons.Warning, NameOf(id) + " is not connected", "Nothing was changed.", -1, false, Warn: true));
             return false;
         }
         if (!Audio.Policy.CanSetDefault)
         {
-            Say(new Notice("\uE7BA", "Fader cannot switch devices on this PC", Audio.Policy.DefaultNote, -1, false, Warn: true));
+            Say(new Notice(Icons.Warning, "Fader cannot switch devices on this PC", Audio.Policy.DefaultNote, -1, false, Warn: true));
             return false;
         }
 
@@ -158,7 +158,7 @@ public sealed partial class Engine
             // Explanation in order: switching not allowed at all, a reason Windows gave, or else a
             // likely unplug.
             var p = Audio.Policy;
-            Say(new Notice("\uE7BA", "Windows did not switch to " + NameOf(id),
+            Say(new Notice(Icons.Warning, "Windows did not switch to " + NameOf(id),
                 !p.CanSetDefault ? p.DefaultNote
                 : p.Refusal != "" ? p.Refusal
                 : "The device may have just been unplugged.", -1, false, Warn: true));
@@ -208,7 +208,7 @@ public sealed partial class Engine
         // part.
         if (list.Count == 0) list = all; // None favourited: cycle the lot.
         var kind = flow == Flow.Playback ? "playback" : "recording";
-        if (list.Count == 0) { Say(new Notice("\uE7BA", "No " + kind + " device is connected", "", -1, false, Warn: true)); return false; }
+        if (list.Count == 0) { Say(new Notice(Icons.Warning, "No " + kind + " device is connected", "", -1, false, Warn: true)); return false; }
         var at = list.FindIndex(d => d.IsDefault);
         // With no default in the list, FindIndex gives -1 and the cycle starts at the first entry.
         var next = list[(at + 1) % list.Count];
@@ -268,7 +268,7 @@ public sealed partial class Engine
     {
         if (!Running) return;
         if (Live(Audio.DefaultId(Flow.Playback, Role.Default)) is not { } d)
-        { Say(new Notice("\uE7BA", "No playback device is connected", "", -1, false, Warn: true)); return; }
+        { Say(new Notice(Icons.Warning, "No playback device is connected", "", -1, false, Warn: true)); return; }
         // A step of at least 1 even if the setting is 0 or negative. Example: 47% with step 5 up
         // gives 52%, then no higher than the ceiling.
         var want = Math.Clamp(Fmt.Pct(d.Volume) + direction * Math.Max(1, Cfg.Step), 0, 100);
@@ -287,7 +287,7 @@ public sealed partial class Engine
         if (Live(Audio.DefaultId(Flow.Playback, Role.Default)) is not { } d) return;
         var now = !d.Muted;
         SetDeviceMute(d.Id, now);
-        Say(new Notice(now ? "\uE74F" : "\uE767", NameOf(d.Id), now ? "Muted" : "Unmuted", now ? 0 : Fmt.Pct(d.Volume)));
+        Say(new Notice(now ? Icons.Mute : Icons.Volume, NameOf(d.Id), now ? "Muted" : "Unmuted", now ? 0 : Fmt.Pct(d.Volume)));
     }
 
     /// <summary>Play a test sound on a device.</summary>
@@ -315,11 +315,11 @@ public sealed partial class Engine
         var mics = Mics();
         if (mics.Count == 0)
         {
-            if (announce) Say(new Notice("\uE7BA", "No microphone is connected", "", -1, false, Warn: true));
+            if (announce) Say(new Notice(Icons.Warning, "No microphone is connected", "", -1, false, Warn: true));
             return false;
         }
         foreach (var m in mics) SetDeviceMute(m.Id, muted);
-        if (announce) Say(new Notice("\uE720", muted ? "Microphone muted" : "Microphone on", NameOf(mics[0].Id), Warn: muted));
+        if (announce) Say(new Notice(Icons.Mic, muted ? "Microphone muted" : "Microphone on", NameOf(mics[0].Id), Warn: muted));
         Changed?.Invoke(new AudioEvent(AudioChange.DeviceVolume, null));
         return true;
     }
@@ -331,7 +331,7 @@ public sealed partial class Engine
         // the thing being confused with a mute, so it is explained rather than honoured.
         if (Cfg.PushToTalk)
         {
-            Say(new Notice("\uE720", "Push to talk is on", "Hold the push-to-talk key to speak, or switch push to talk off.", Warn: true));
+            Say(new Notice(Icons.Mic, "Push to talk is on", "Hold the push-to-talk key to speak, or switch push to talk off.", Warn: true));
             return;
         }
         // With no microphone, null counts as not muted, so the toggle mutes, and SetMic then
@@ -360,13 +360,13 @@ public sealed partial class Engine
         if (on)
         {
             HoldMic();
-            Say(new Notice("\uE720", "Push to talk is on", HasMic ? "The microphone is muted until you hold the key." : "No microphone is connected.", Warn: true));
+            Say(new Notice(Icons.Mic, "Push to talk is on", HasMic ? "The microphone is muted until you hold the key." : "No microphone is connected.", Warn: true));
         }
         else
         {
             _pttHeld = _pttOpen = false;
             SetMic(false, announce: false);
-            Say(new Notice("\uE720", "Push to talk is off", "The microphone is on."));
+            Say(new Notice(Icons.Mic, "Push to talk is off", "The microphone is on."));
         }
         ConfigChanged?.Invoke();
     }
@@ -380,7 +380,7 @@ public sealed partial class Engine
         if (!Running || !Cfg.PushToTalk || _pttOpen) return;
         _pttOpen = true;
         SetMic(false, announce: false);
-        Say(new Notice("\uE720", "Talking", "Microphone on while the key is held"));
+        Say(new Notice(Icons.Mic, "Talking", "Microphone on while the key is held"));
     }
 
     public void PttUp()
@@ -388,7 +388,7 @@ public sealed partial class Engine
         if (!Running || !Cfg.PushToTalk || !_pttOpen) return;
         _pttOpen = false;
         SetMic(true, announce: false);
-        Say(new Notice("\uE720", "Microphone muted", "Push to talk", Warn: true));
+        Say(new Notice(Icons.Mic, "Microphone muted", "Push to talk", Warn: true));
     }
     // ---- Apps ---------------------------------------------------------------
 
@@ -506,7 +506,7 @@ public sealed partial class Engine
         if (!Audio.Policy.CanRoute)
         {
             if (announce)
-                Say(new Notice("\uE7BA", "Fader cannot send apps to their own device on this PC", Audio.Policy.RouteNote, Warn: true));
+                Say(new Notice(Icons.Warning, "Fader cannot send apps to their own device on this PC", Audio.Policy.RouteNote, Warn: true));
             return false;
         }
         var sessions = Audio.Sessions().Where(s => s.Exe == exe).Select(s => s.Pid).ToList();
@@ -528,14 +528,14 @@ public sealed partial class Engine
             ok &= Audio.SetAppDevice(p, flow, deviceId);
         }
         if (!Audio.Policy.CanRoute)
-        { Say(new Notice("\uE7BA", "Fader cannot send apps to their own device on this PC", Audio.Policy.RouteNote, Warn: true)); return false; }
+        { Say(new Notice(Icons.Warning, "Fader cannot send apps to their own device on this PC", Audio.Policy.RouteNote, Warn: true)); return false; }
         if (!ok && sessions.Count > 0)
         {
             // If Windows refused, the stored choice is undone so it is not tried again on every
             // start.
             if (flow == Flow.Playback) row.Output = ""; else row.Input = "";
             Data.Save(row);
-            if (announce) Say(new Notice("\uE7BA", "Windows did not move " + row.Name, Audio.Policy.Refusal != "" ? Audio.Policy.Refusal : "The device may have just been unplugged.", Warn: true));
+            if (announce) Say(new Notice(Icons.Warning, "Windows did not move " + row.Name, Audio.Policy.Refusal != "" ? Audio.Policy.Refusal : "The device may have just been unplugged.", Warn: true));
             ConfigChanged?.Invoke();
             return false;
         }
@@ -545,9 +545,9 @@ public sealed partial class Engine
             // the app next starts.
             var where = deviceId == null ? "the default device" : NameOf(deviceId);
             if (sessions.Count == 0)
-                Say(new Notice("\uE71D", row.Name, "Will use " + where + " when it next starts"));
+                Say(new Notice(Icons.App, row.Name, "Will use " + where + " when it next starts"));
             else
-                Say(new Notice("\uE71D", row.Name, (flow == Flow.Playback ? "Plays on " : "Records from ") + where));
+                Say(new Notice(Icons.App, row.Name, (flow == Flow.Playback ? "Plays on " : "Records from ") + where));
         }
         ConfigChanged?.Invoke();
         return ok;
@@ -566,7 +566,7 @@ public sealed partial class Engine
     {
         var exe = Foreground();
         var app = exe is null ? null : Apps().FirstOrDefault(a => a.Exe == exe);
-        if (app is null) Say(new Notice("\uE71D", exe is null ? "No app is in front" : Pretty(exe) + " is not making sound", "There is no volume to change.", -1, false, Warn: true));
+        if (app is null) Say(new Notice(Icons.App, exe is null ? "No app is in front" : Pretty(exe) + " is not making sound", "There is no volume to change.", -1, false, Warn: true));
         return app;
     }
 
@@ -578,7 +578,7 @@ public sealed partial class Engine
         var want = Math.Clamp(app.Volume + direction * Math.Max(1, Cfg.Step), 0, 100);
         SetAppVolume(app.Exe, want);
         if (direction > 0 && app.Muted) SetAppMute(app.Exe, false);
-        Say(new Notice("\uE71D", app.Name, $"{want}%", want));
+        Say(new Notice(Icons.App, app.Name, $"{want}%", want));
     }
 
     public void ToggleFrontMute()
@@ -586,7 +586,7 @@ public sealed partial class Engine
         if (!Running || Front() is not { } app) return;
         var now = !app.Muted;
         SetAppMute(app.Exe, now);
-        Say(new Notice(now ? "\uE74F" : "\uE767", app.Name, now ? "Muted" : "Unmuted", now ? 0 : app.Volume));
+        Say(new Notice(now ? Icons.Mute : Icons.Volume, app.Name, now ? "Muted" : "Unmuted", now ? 0 : app.Volume));
     }
     // ---- What Windows tells us -----------------------------------------------
 
@@ -682,7 +682,7 @@ public sealed partial class Engine
             if (role == Role.Default && windowsPick is not null)
                 Say(new Notice(Icons.For("", 0, flow), NameOf(windowsPick), NameOf(lost) + " was disconnected. " + kind + " moved here.", Auto: true));
             else if (role == Role.Default)
-                Say(new Notice("\uE7BA", NameOf(lost) + " was disconnected", "No other " + kind.ToLowerInvariant() + " device is connected.", Auto: true, Warn: true));
+                Say(new Notice(Icons.Warning, NameOf(lost) + " was disconnected", "No other " + kind.ToLowerInvariant() + " device is connected.", Auto: true, Warn: true));
             return windowsPick;
         }
         Role[] roles = role == Role.Default && !Cfg.SplitCalls ? [Role.Default, Role.Calls] : [role];
@@ -715,7 +715,7 @@ public sealed partial class Engine
             if (percent == row.LockVolume) return;
             Audio.SetVolume(d.Id, row.LockVolume / 100f);
             if (Sometimes("lock:" + id))
-                Say(new Notice("\uE72E", $"{row.Label} kept at {row.LockVolume}%", $"Something changed it to {percent}%; the volume lock put it back.", row.LockVolume, Auto: true));
+                Say(new Notice(Icons.Lock, $"{row.Label} kept at {row.LockVolume}%", $"Something changed it to {percent}%; the volume lock put it back.", row.LockVolume, Auto: true));
             return;
         }
         // Only default playback devices are held to the ceiling; one that is not the default may
@@ -724,7 +724,7 @@ public sealed partial class Engine
         {
             Audio.SetVolume(d.Id, _cap / 100f);
             if (Sometimes("cap:" + id))
-                Say(new Notice("\uE823", $"{row.Label} kept at {_cap}%", "A volume ceiling is in force.", _cap, Auto: true));
+                Say(new Notice(Icons.Clock, $"{row.Label} kept at {_cap}%", "A volume ceiling is in force.", _cap, Auto: true));
             return;
         }
 

@@ -122,7 +122,7 @@ public sealed partial class Engine
         if (!Audio.Policy.CanSetDefault && (p.Playback ?? p.Recording) != null)
             notes.Add("Devices were not switched (not available on this PC)");
         var glyph = Icons.For(p.Icon, 0, Flow.Playback);
-        Say(new Notice(p.Icon != "" ? glyph : "\uE8FD", "Profile: " + p.Name, string.Join(". ", notes), -1, auto, missing.Count > 0));
+        Say(new Notice(p.Icon != "" ? glyph : Icons.Profile, "Profile: " + p.Name, string.Join(". ", notes), -1, auto, missing.Count > 0));
         Changed?.Invoke(new AudioEvent(AudioChange.Topology, null));
         ConfigChanged?.Invoke();
         return true;
@@ -206,13 +206,13 @@ public sealed partial class Engine
     {
         if (!Running || _undo is not { } snap)
         {
-            if (Running) Say(new Notice("\uE7A7", "Nothing to put back", ""));
+            if (Running) Say(new Notice(Icons.Undo, "Nothing to put back", ""));
             return false;
         }
         // Cleared before Restore, so the restore cannot be undone.
         _undo = null;
         Restore(snap);
-        Say(new Notice("\uE7A7", "Put back how it was", "Before: " + snap.Label));
+        Say(new Notice(Icons.Undo, "Put back how it was", "Before: " + snap.Label));
         return true;
     }
 

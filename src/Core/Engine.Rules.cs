@@ -88,7 +88,7 @@ public sealed partial class Engine
             if (rule.Action == "mute-all") SetMic(true, announce: false);
             _undo = snap;
             ok = true;
-            Say(new Notice("\uE74F", rule.Action == "mute-all" ? "Sound and microphone muted" : "Sound muted", why, 0, true, false));
+            Say(new Notice(Icons.Mute, rule.Action == "mute-all" ? "Sound and microphone muted" : "Sound muted", why, 0, true, false));
         }
         else ok = Apply(rule.ProfileId, true, why);
         // Apply fails only when the profile is gone or Fader stopped, and the log reads as the
@@ -111,7 +111,7 @@ public sealed partial class Engine
         Restore(snap);
         // After a put-back the same snapshot is no longer offered for Undo.
         if (ReferenceEquals(_undo, snap)) _undo = null;
-        Say(new Notice("\uE7A7", "Put back how it was", why, -1, true, false));
+        Say(new Notice(Icons.Undo, "Put back how it was", why, -1, true, false));
     }
 
     public void OnAppStarted(string exe, int pid = 0)
@@ -193,7 +193,7 @@ public sealed partial class Engine
                 else if (_cap > 0 && ProfileById(rule.ProfileId) is { Cap: > 0 })
                 {
                     _cap = 0;
-                    Say(new Notice("\uE823", "Volume ceiling lifted", "It is past " + rule.To, -1, true, false));
+                    Say(new Notice(Icons.Clock, "Volume ceiling lifted", "It is past " + rule.To, -1, true, false));
                 }
             }
         }

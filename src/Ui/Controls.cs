@@ -49,7 +49,7 @@ namespace Fader.Ui
             CornerRadius = new CornerRadius(6);
             Padding = new Thickness(10, 6, 8, 6);
             Cursor = Cursors.Hand;
-            var chev = new TextBlock { Text = "\uE70D", FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 10, Foreground = Kit.Dim, VerticalAlignment = VerticalAlignment.Center };
+            var chev = new TextBlock { Text = Icons.Down, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 10, Foreground = Kit.Dim, VerticalAlignment = VerticalAlignment.Center };
             var body = new DockPanel();
             DockPanel.SetDock(chev, Dock.Right);
             body.Children.Add(chev);

@@ -50,7 +50,7 @@ public sealed class Flyout : Window
 
         _tabs = Kit.Pills(new[] { ("Devices", 0), ("Apps", 1), ("Profiles", 2) }, 0, t => { _tab = t; Rebuild(); });
 
-        var open = Kit.IconBtn("\uE713", "Open Fader", () => { Hide(); App.ShowMain(); });
+        var open = Kit.IconBtn(Icons.Settings, "Open Fader", () => { Hide(); App.ShowMain(); });
 
         var head = new DockPanel { Margin = new Thickness(16, 14, 10, 10) };
         DockPanel.SetDock(open, Dock.Right);
@@ -229,16 +229,16 @@ public sealed class Flyout : Window
 
         var tools = new StackPanel { Orientation = Orientation.Horizontal };
         if (engine.Cfg.SplitCalls)   // only with the app-calls switch on
-            tools.Children.Add(Kit.IconBtn("\uE717", d.IsCalls ? "Used for calls" : "Use for calls",
+            tools.Children.Add(Kit.IconBtn(Icons.Phone, d.IsCalls ? "Used for calls" : "Use for calls",
                 () => engine.SwitchTo(d.Row.Id, Role.Calls, announce: true),
                 d.IsCalls ? Kit.Accent : Kit.Faint, size: 30));
         // A negative LockVolume means no lock; zero or more shows the lock icon with that
         // percentage.
         if (d.Row.LockVolume >= 0)
-            tools.Children.Add(Kit.IconBtn("\uE72E", $"Volume locked at {d.Row.LockVolume}%", () => App.ShowMain("Devices"), Kit.Watch, size: 30));
+            tools.Children.Add(Kit.IconBtn(Icons.Lock, $"Volume locked at {d.Row.LockVolume}%", () => App.ShowMain("Devices"), Kit.Watch, size: 30));
         tools.Children.Add(input
-            ? Kit.IconBtn("\uE768", "Check this microphone: its meter is measured for 12 seconds. Nothing is recorded.", () => engine.MeasureInput(d.Row.Id, true), size: 30)
-            : Kit.IconBtn("\uE768", "Play a test sound", () => engine.TestSound(d.Row.Id), size: 30));
+            ? Kit.IconBtn(Icons.Play, "Check this microphone: its meter is measured for 12 seconds. Nothing is recorded.", () => engine.MeasureInput(d.Row.Id, true), size: 30)
+            : Kit.IconBtn(Icons.Play, "Play a test sound", () => engine.TestSound(d.Row.Id), size: 30));
         // The toggle uses the mute state from when the row was built; Refresh rebuilds the row so
         // the next click flips the new state.
         tools.Children.Add(Kit.MuteBtn(input, d.Muted, () => { engine.SetDeviceMute(d.Row.Id, !d.Muted); Refresh(); }));
@@ -253,7 +253,7 @@ public sealed class Flyout : Window
         if (d.IsDefault)
         {
             // A check mark after the name.
-            var check = Kit.Glyph("\uE73E", 11, Kit.Accent);
+            var check = Kit.Glyph(Icons.Check, 11, Kit.Accent);
             check.Margin = new Thickness(6, 1, 0, 0);
             DockPanel.SetDock(check, Dock.Right);
             check.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
@@ -386,7 +386,7 @@ public sealed class Flyout : Window
     {
         // "Undo" is offered only while the engine can undo.
         if (engine.CanUndo)
-            _body.Children.Add(Choice("\uE7A7", "Put it back how it was", "Before: " + engine.UndoLabel,
+            _body.Children.Add(Choice(Icons.Undo, "Put it back how it was", "Before: " + engine.UndoLabel,
                 () => { engine.Undo(); Refresh(); }, Kit.Watch));
 
         _body.Children.Add(Heading("Profiles", 0));
@@ -395,7 +395,7 @@ public sealed class Flyout : Window
         foreach (var p in engine.Profiles)
         {
             // A profile without an icon gets a default glyph.
-            var g = p.Icon == "" ? "\uE8FD" : Icons.For(p.Icon, 0, Flow.Playback);
+            var g = p.Icon == "" ? Icons.Profile : Icons.For(p.Icon, 0, Flow.Playback);
             _body.Children.Add(Choice(g, p.Name, p.Key.Set ? Hotkeys.Text(p.Key) : "",
                 () => { engine.Apply(p.Id, false, ""); Refresh(); }));
         }
@@ -409,11 +409,11 @@ public sealed class Flyout : Window
         }
         // With push to talk on, offer to switch it off instead of a mute toggle.
         if (engine.Cfg.PushToTalk)
-            _body.Children.Add(Choice("\uE720", "Push to talk is on",
+            _body.Children.Add(Choice(Icons.Mic, "Push to talk is on",
                 "Hold " + Hotkeys.Text(engine.Cfg.Key("ptt")) + " to speak. Click to switch it off.",
                 () => { engine.SetPushToTalk(false); App.ApplyHotkeys(); Refresh(); }, Kit.Watch));
         else
-            _body.Children.Add(Choice("\uE720", m ? "Microphone is muted" : "Microphone is on",
+            _body.Children.Add(Choice(Icons.Mic, m ? "Microphone is muted" : "Microphone is on",
                 m ? "Click to unmute" : "Click to mute", () => { engine.ToggleMic(); Refresh(); },
                 m ? Kit.Bad : Kit.Good));
     }

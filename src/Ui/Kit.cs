@@ -143,7 +143,7 @@ public static class Kit
         }
         // An empty path gets one glyph and a path without a usable icon gets another; the width is
         // pinned to size so glyphs and real icons line up in lists.
-        var g = Glyph(path == "" ? "\uE767" : "\uE71D", size * 0.8, Dim);
+        var g = Glyph(path == "" ? Icons.Volume : Icons.App, size * 0.8, Dim);
         g.Width = size;
         g.TextAlignment = TextAlignment.Center;
         return g;
@@ -438,7 +438,7 @@ public static class Kit
         var g = new Grid();
         // With an empty glyph the button is built through IconBtn and its content replaced by this
         // grid.
-        g.Children.Add(Glyph(mic ? "\uE720" : muted ? "\uE74F" : "\uE767", 15, muted ? Bad : Dim));
+        g.Children.Add(Glyph(mic ? Icons.Mic : muted ? Icons.Mute : Icons.Volume, 15, muted ? Bad : Dim));
         if (mic && muted)
             g.Children.Add(new System.Windows.Shapes.Line { X1 = 7, Y1 = 7, X2 = 23, Y2 = 23, Stroke = Bad, StrokeThickness = 1.8,
                 StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });

@@ -95,8 +95,8 @@ public sealed class DevicesPage : LivePage
     info.VerticalAlignment = VerticalAlignment.Center;
     info.Margin = new Thickness(12, 0, 0, 0);
     var move = new StackPanel { Orientation = Orientation.Horizontal };
-    move.Children.Add(IconBtn("\uE70E", "Move up", () => E.Move(row.Id, -1)));
-    move.Children.Add(IconBtn("\uE70D", "Move down", () => E.Move(row.Id, 1)));
+    move.Children.Add(IconBtn(Icons.Up, "Move up", () => E.Move(row.Id, -1)));
+    move.Children.Add(IconBtn(Icons.Down, "Move down", () => E.Move(row.Id, 1)));
     var head = new DockPanel();
     DockPanel.SetDock(move, Dock.Left);
     DockPanel.SetDock(icon, Dock.Left);

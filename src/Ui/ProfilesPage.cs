@@ -30,7 +30,7 @@ public sealed class ProfilesPage : LivePage
         var list = new StackPanel();
         foreach (var p in E.Profiles)
         {
-            var glyph = Kit.Glyph(p.Icon == "" ? "\uE8FD" : Icons.For(p.Icon, 0, Flow.Playback), 20, Kit.Accent);
+            var glyph = Kit.Glyph(p.Icon == "" ? Icons.Profile : Icons.For(p.Icon, 0, Flow.Playback), 20, Kit.Accent);
             glyph.Width = 40;
             var row = Kit.Bar(Kit.Stack(2,
                     Kit.T(p.Name, 14.5, null, true),
