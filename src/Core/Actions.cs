@@ -154,7 +154,7 @@ public sealed class Rule
     /// The trigger and action are plain strings, and the default here is what a new rule starts
     /// with.
     /// </summary>
-    public string Trigger { get; set; } = "device-connected";
+    public string Trigger { get; set; } = Triggers.DeviceConnected;
     public string Target { get; set; } = "";
     public string TargetName { get; set; } = "";
     public string Action { get; set; } = "profile";

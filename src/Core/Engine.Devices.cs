@@ -631,7 +631,7 @@ public sealed partial class Engine
             // A profile applied a moment ago and this device came up late: see
             // `Latecomer`.
             Latecomer(d);
-            Fire("device-connected", d.Id, row.Label + " connected");
+            Fire(Triggers.DeviceConnected, d.Id, row.Label + " connected");
         }
 
         foreach (var id in left)
@@ -641,9 +641,9 @@ public sealed partial class Engine
             // A device that has gone is no longer Fader's to unmute.
             Cfg.MutedByFader.RemoveAll(x => x.Equals(id, StringComparison.OrdinalIgnoreCase));
             // Rules that fired when it connected put things back, the last run first.
-            foreach (var r in _rules.Where(x => x.Trigger == "device-connected" && x.Target.Equals(id, StringComparison.OrdinalIgnoreCase)).Reverse().ToList())
+            foreach (var r in _rules.Where(x => x.Trigger == Triggers.DeviceConnected && x.Target.Equals(id, StringComparison.OrdinalIgnoreCase)).Reverse().ToList())
                 End(r, name + " disconnected");
-            Fire("device-disconnected", id, name + " disconnected");
+            Fire(Triggers.DeviceDisconnected, id, name + " disconnected");
         }
 
         foreach (var flow in Enum.GetValues<Flow>())

@@ -35,12 +35,12 @@ public sealed partial class Engine
     {
         var when = r.Trigger switch
         {
-            "device-connected" => "When " + Target(r) + " connects",
-            "device-disconnected" => "When " + Target(r) + " disconnects",
-            "app-started" => "When " + Target(r) + " starts",
-            "app-closed" => "When " + Target(r) + " closes",
-            "time" => "From " + r.From + " to " + r.To,
-            "lock" => "When Windows locks",
+            Triggers.DeviceConnected => "When " + Target(r) + " connects",
+            Triggers.DeviceDisconnected => "When " + Target(r) + " disconnects",
+            Triggers.AppStarted => "When " + Target(r) + " starts",
+            Triggers.AppClosed => "When " + Target(r) + " closes",
+            Triggers.Time => "From " + r.From + " to " + r.To,
+            Triggers.Lock => "When Windows locks",
             _ => r.Trigger,
         };
         var what = r.Action switch
@@ -51,10 +51,10 @@ public sealed partial class Engine
         };
         var back = !r.Revert ? "" : r.Trigger switch
         {
-            "device-connected" => ", and put it back when it disconnects",
-            "app-started" => ", and put it back when it closes",
-            "time" => ", and put it back afterwards",
-            "lock" => ", and put it back on unlock",
+            Triggers.DeviceConnected => ", and put it back when it disconnects",
+            Triggers.AppStarted => ", and put it back when it closes",
+            Triggers.Time => ", and put it back afterwards",
+            Triggers.Lock => ", and put it back on unlock",
             _ => "",
         };
         return when + ": " + what + back;
@@ -62,7 +62,7 @@ public sealed partial class Engine
 
     string Target(Rule r)
     {
-        if (r.Trigger is "device-connected" or "device-disconnected")
+        if (r.Trigger is Triggers.DeviceConnected or Triggers.DeviceDisconnected)
             return _rows.TryGetValue(r.Target, out var row) ? row.Label : r.TargetName != "" ? r.TargetName : "a device";
         return r.TargetName != "" ? r.TargetName : r.Target;
     }
@@ -71,7 +71,7 @@ public sealed partial class Engine
     {
         // Lock rules have no target. A list copy, because a rule that runs a profile can reload
         // the rule list.
-        foreach (var rule in _rules.Where(r => r.Enabled && r.Trigger == trigger && (trigger == "lock" || r.Target.Equals(target, StringComparison.OrdinalIgnoreCase))).ToList())
+        foreach (var rule in _rules.Where(r => r.Enabled && r.Trigger == trigger && (trigger == Triggers.Lock || r.Target.Equals(target, StringComparison.OrdinalIgnoreCase))).ToList())
             Run(rule, why);
     }
 
@@ -121,7 +121,7 @@ public sealed partial class Engine
         exe = exe.ToLowerInvariant();
         // Route as soon as the process starts, before its first sound.
         if (pid != 0 && _apps.TryGetValue(exe, out var row)) Reroute(row, pid);
-        Fire("app-started", exe, (_apps.TryGetValue(exe, out var app) ? app.Name : Pretty(exe)) + " started");
+        Fire(Triggers.AppStarted, exe, (_apps.TryGetValue(exe, out var app) ? app.Name : Pretty(exe)) + " started");
     }
 
     public void OnAppClosed(string exe)
@@ -130,9 +130,9 @@ public sealed partial class Engine
         exe = exe.ToLowerInvariant();
         var why = (_apps.TryGetValue(exe, out var app) ? app.Name : Pretty(exe)) + " closed";
         // Rules fired by the start get their put-back when the app closes, the last run first.
-        foreach (var rule in _rules.Where(r => r.Trigger == "app-started" && r.Target.Equals(exe, StringComparison.OrdinalIgnoreCase)).Reverse().ToList())
+        foreach (var rule in _rules.Where(r => r.Trigger == Triggers.AppStarted && r.Target.Equals(exe, StringComparison.OrdinalIgnoreCase)).Reverse().ToList())
             End(rule, why);
-        Fire("app-closed", exe, why);
+        Fire(Triggers.AppClosed, exe, why);
     }
 
     public void OnLock(bool locked)
@@ -140,11 +140,11 @@ public sealed partial class Engine
         if (!Running) return;
         if (locked)
         {
-            Fire("lock", "", "Windows locked");
+            Fire(Triggers.Lock, "", "Windows locked");
             return;
         }
         // The last run first, so each snapshot puts back what was there before its own rule.
-        foreach (var rule in _rules.Where(r => r.Trigger == "lock").Reverse().ToList())
+        foreach (var rule in _rules.Where(r => r.Trigger == Triggers.Lock).Reverse().ToList())
             End(rule, "Windows unlocked");
     }
 
@@ -154,7 +154,7 @@ public sealed partial class Engine
         var watched = new HashSet<string>();
         // The `is` pattern applies only to Trigger, so both kinds of trigger are counted only when
         // enabled.
-        foreach (var exe in _rules.Where(r => r.Enabled && r.Trigger is "app-started" or "app-closed").Select(r => r.Target.ToLowerInvariant()))
+        foreach (var exe in _rules.Where(r => r.Enabled && r.Trigger is Triggers.AppStarted or Triggers.AppClosed).Select(r => r.Target.ToLowerInvariant()))
             watched.Add(exe);
         foreach (var exe in _apps.Values.Where(a => a.Output != "" || a.Input != "").Select(a => a.Exe))
             watched.Add(exe);
@@ -179,7 +179,7 @@ public sealed partial class Engine
     {
         if (!Running) return;
         var now = Clock().TimeOfDay;
-        foreach (var rule in _rules.Where(r => r.Trigger == "time").ToList())
+        foreach (var rule in _rules.Where(r => r.Trigger == Triggers.Time).ToList())
         {
             var inside = rule.Enabled && TryTime(rule.From, out var from) && TryTime(rule.To, out var to) && Inside(now, from, to);
             // A rule never checked counts as outside, so a window already open at start runs once.
@@ -204,7 +204,7 @@ public sealed partial class Engine
     {
         var now = Clock();
         DateTime? next = null;
-        foreach (var rule in _rules.Where(r => r.Enabled && r.Trigger == "time"))
+        foreach (var rule in _rules.Where(r => r.Enabled && r.Trigger == Triggers.Time))
             foreach (var text in new[] { rule.From, rule.To })
             {
                 if (!TryTime(text, out var at)) continue;
@@ -310,13 +310,13 @@ public sealed partial class Engine
             SaveProfile(p);
         }
 
-        SaveRule(new Rule { Enabled = false, Trigger = "lock", Action = "mute", Revert = true });
+        SaveRule(new Rule { Enabled = false, Trigger = Triggers.Lock, Action = "mute", Revert = true });
         // Connect and disconnect rules only with two distinct devices; profiles have Ids here
         // because SaveProfile saved them.
         if (headphones != null && speakers != null && headphones != speakers)
         {
-            SaveRule(new Rule { Enabled = false, Trigger = "device-connected", Target = headphones, TargetName = NameOf(headphones), ProfileId = made[1].Id });
-            SaveRule(new Rule { Enabled = false, Trigger = "device-disconnected", Target = headphones, TargetName = NameOf(headphones), ProfileId = made[0].Id });
+            SaveRule(new Rule { Enabled = false, Trigger = Triggers.DeviceConnected, Target = headphones, TargetName = NameOf(headphones), ProfileId = made[1].Id });
+            SaveRule(new Rule { Enabled = false, Trigger = Triggers.DeviceDisconnected, Target = headphones, TargetName = NameOf(headphones), ProfileId = made[0].Id });
         }
     }
 

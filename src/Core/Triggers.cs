@@ -1,10 +1,10 @@
 namespace Fader.Core;
 
-/// <summary>The names routines and timers respond to.</summary>
+/// <summary>The events a rule responds to.</summary>
 public static class Triggers
 {
     /// <summary>
-    /// Stable names referenced by stored routines; renaming one would stop them matching.
+    /// Stable names stored in saved rules; renaming one would stop them matching.
     /// </summary>
     public const string DeviceConnected = "device-connected";
     public const string DeviceDisconnected = "device-disconnected";

@@ -18,12 +18,12 @@ public sealed class RulesPage : LivePage
 
 	private static readonly (string Id, string Text)[] Kinds =
 	{
-		("device-connected", "A device connects"),
-		("device-disconnected", "A device disconnects"),
-		("app-started", "A program starts"),
-		("app-closed", "A program closes"),
-		("time", "A time of day"),
-		("lock", "Windows locks"),
+		(Core.Triggers.DeviceConnected, "A device connects"),
+		(Core.Triggers.DeviceDisconnected, "A device disconnects"),
+		(Core.Triggers.AppStarted, "A program starts"),
+		(Core.Triggers.AppClosed, "A program closes"),
+		(Core.Triggers.Time, "A time of day"),
+		(Core.Triggers.Lock, "Windows locks"),
 	};
 
 	protected override void Render()
@@ -98,13 +98,13 @@ public sealed class RulesPage : LivePage
 			// with its name.
 			r.Target = r.TargetName = "";
 			// Switching to the lock trigger forces mute with revert on.
-			if (r.Trigger == "lock") { r.Action = "mute"; r.Revert = true; }
+			if (r.Trigger == Core.Triggers.Lock) { r.Action = "mute"; r.Revert = true; }
 			Render();
 		};
 
 		var fields = new List<object> { Kit.Field("When", when) };
 
-		if (r.Trigger is "device-connected" or "device-disconnected")
+		if (r.Trigger is Core.Triggers.DeviceConnected or Core.Triggers.DeviceDisconnected)
 		{
 			var devices = E.DeviceList(Flow.Playback, true).Concat(E.DeviceList(Flow.Recording, true)).ToList();
 			var device = new Picker(280);
@@ -120,7 +120,7 @@ public sealed class RulesPage : LivePage
 			};
 			fields.Add(Kit.Field("Device", device));
 		}
-		else if (r.Trigger is "app-started" or "app-closed")
+		else if (r.Trigger is Core.Triggers.AppStarted or Core.Triggers.AppClosed)
 		{
 			var exe = Kit.Input(220, r.Target);
 			exe.TextChanged += (_, _) =>
@@ -137,7 +137,7 @@ public sealed class RulesPage : LivePage
 			}, true);
 			fields.Add(Kit.Field("Program's file name", Kit.Inline(exe, browse), "For example zoom.exe or ms-teams.exe."));
 		}
-		else if (r.Trigger == "time")
+		else if (r.Trigger == Core.Triggers.Time)
 		{
 			var from = Kit.Input(70, r.From);
 			from.TextChanged += (_, _) => r.From = from.Text.Trim();
@@ -167,20 +167,20 @@ public sealed class RulesPage : LivePage
 		// and makes Save clear Revert.
 		var back = r.Trigger switch
 		{
-			"device-connected" => "Put it back how it was when the device disconnects",
-			"app-started" => "Put it back how it was when the program closes",
-			"time" => "Put it back how it was when the time is over",
-			"lock" => "Put it back how it was when Windows unlocks",
+			Core.Triggers.DeviceConnected => "Put it back how it was when the device disconnects",
+			Core.Triggers.AppStarted => "Put it back how it was when the program closes",
+			Core.Triggers.Time => "Put it back how it was when the time is over",
+			Core.Triggers.Lock => "Put it back how it was when Windows unlocks",
 			_ => ""
 		};
 		var note = Kit.T("", 12.5, Kit.Bad, false, false);
 		var save = Kit.Btn("Save", () =>
 		{
-			if (r.Trigger is "device-connected" or "device-disconnected" && r.Target == "")
+			if (r.Trigger is Core.Triggers.DeviceConnected or Core.Triggers.DeviceDisconnected && r.Target == "")
 				{ note.Text = "Choose the device."; return; }
-			if (r.Trigger is "app-started" or "app-closed" && !r.Target.EndsWith(".exe"))
+			if (r.Trigger is Core.Triggers.AppStarted or Core.Triggers.AppClosed && !r.Target.EndsWith(".exe"))
 				{ note.Text = "Type the program's file name, ending in .exe."; return; }
-			if (r.Trigger == "time")
+			if (r.Trigger == Core.Triggers.Time)
 			{
 				// Both times must parse, differ and lie under 24 hours; From later than To is
 				// allowed, as in 22:00 to 07:00.
