@@ -41,7 +41,7 @@ public sealed class MainWindow : Window
 
     public MainWindow()
     {
-        Title = "Fader";
+        Title = Branding.Name;
         Width = 1180;
         Height = 820;
         MinWidth = 980;

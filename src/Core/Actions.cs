@@ -13,8 +13,7 @@ namespace Fader.Core;
 /// </summary>
 public static class Actions
 {
-    // RegisterHotKey's MOD_CONTROL and MOD_ALT.
-    private const int Ctrl = 2, Alt = 1;
+    private const int Ctrl = Native.MOD_CONTROL, Alt = Native.MOD_ALT;
 
     /// <summary>Suggested keys for some of the actions; the rest get an empty one.</summary>
     public static Hotkey Default(string action) => action switch

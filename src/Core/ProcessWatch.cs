@@ -39,7 +39,7 @@ public sealed class ProcessWatch : IDisposable
     public ProcessWatch()
     {
         _source = new HwndSource(new HwndSourceParameters("Fader.Watch")
-        { Width = 0, Height = 0, WindowStyle = unchecked((int)0x80000000), ExtendedWindowStyle = (int)0x08000080 });
+        { Width = 0, Height = 0, WindowStyle = unchecked((int)0x80000000), ExtendedWindowStyle = Native.WS_EX_NOACTIVATE | Native.WS_EX_TOOLWINDOW });
         _message = Native.RegisterWindowMessage("SHELLHOOK");
         _source.AddHook(WndProc);
         Native.RegisterShellHookWindow(_source.Handle);

@@ -49,7 +49,7 @@ namespace Fader.Ui
             CornerRadius = new CornerRadius(6);
             Padding = new Thickness(10, 6, 8, 6);
             Cursor = Cursors.Hand;
-            var chev = new TextBlock { Text = Icons.Down, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 10, Foreground = Kit.Dim, VerticalAlignment = VerticalAlignment.Center };
+            var chev = new TextBlock { Text = Icons.Down, FontFamily = Kit.Symbols, FontSize = 10, Foreground = Kit.Dim, VerticalAlignment = VerticalAlignment.Center };
             var body = new DockPanel();
             DockPanel.SetDock(chev, Dock.Right);
             body.Children.Add(chev);
@@ -299,20 +299,19 @@ namespace Fader.Ui
 
         protected override void OnRender(DrawingContext dc)
         {
-            // The 16 and 8 here must match Pad so the drawn thumb sits where SetFrom reads the
-            // pointer.
-            double wdt = ActualWidth, w = Math.Max(1, wdt - 16), y = 9;
+            // The same Pad as SetFrom, so the drawn thumb sits where SetFrom reads the pointer.
+            double wdt = ActualWidth, w = Math.Max(1, wdt - Pad * 2), y = 9;
             // A transparent fill over the whole box makes every pixel hit-testable; otherwise only
             // the drawn shapes would take clicks.
             dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, wdt, ActualHeight));
             var fill = _muted ? Kit.Faint : Kit.Accent;
-            dc.DrawRoundedRectangle(Kit.Panel2, null, new Rect(8, y - 2, w, 4), 2, 2);
-            dc.DrawRoundedRectangle(fill, null, new Rect(8, y - 2, w * _value, 4), 2, 2);
-            dc.DrawEllipse(fill, new Pen(Kit.Panel, 2), new Point(8 + w * _value, y), 7, 7);
+            dc.DrawRoundedRectangle(Kit.Panel2, null, new Rect(Pad, y - 2, w, 4), 2, 2);
+            dc.DrawRoundedRectangle(fill, null, new Rect(Pad, y - 2, w * _value, 4), 2, 2);
+            dc.DrawEllipse(fill, new Pen(Kit.Panel, 2), new Point(Pad + w * _value, y), 7, 7);
             if (!ShowMeter) return;
-            dc.DrawRoundedRectangle(Kit.Panel2, null, new Rect(8, 20, w, 2), 1, 1);
+            dc.DrawRoundedRectangle(Kit.Panel2, null, new Rect(Pad, 20, w, 2), 1, 1);
             if (_peak > 0)
-                dc.DrawRoundedRectangle(_muted ? Kit.Faint : Kit.Good, null, new Rect(8, 20, w * _peak, 2), 1, 1);
+                dc.DrawRoundedRectangle(_muted ? Kit.Faint : Kit.Good, null, new Rect(Pad, 20, w * _peak, 2), 1, 1);
         }
     }
 
@@ -342,7 +341,7 @@ namespace Fader.Ui
             Focusable = false;
             SizeToContent = SizeToContent.WidthAndHeight;
             ResizeMode = ResizeMode.NoResize;
-            Title = "Fader";
+            Title = Branding.Name;
 
             _tile = new Border { Width = 44, Height = 44, CornerRadius = new CornerRadius(10), Child = _glyph = Kit.Glyph("", 22), Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Center };
             _barFill = new Border { Height = 4, CornerRadius = new CornerRadius(2), Background = Kit.Accent, HorizontalAlignment = HorizontalAlignment.Left };
@@ -396,9 +395,8 @@ namespace Fader.Ui
             o._barFill.Width = 220 * Math.Clamp(n.Level, 0, 100) / 100.0;
             // Never activated and kept out of the task switcher.
             var hwnd = new System.Windows.Interop.WindowInteropHelper(o).EnsureHandle();
-            // Adds extended style bits to the window through GWL_EXSTYLE (index -20), OR-ed onto
-            // the existing bits so the ones WPF set stay.
-            Native.SetWindowLongPtr(hwnd, -20, Native.GetWindowLongPtr(hwnd, -20) | 0x08000000 | 0x80);
+            // OR-ed onto the existing extended style, so the bits WPF set stay.
+            Native.SetWindowLongPtr(hwnd, Native.GWL_EXSTYLE, Native.GetWindowLongPtr(hwnd, Native.GWL_EXSTYLE) | Native.WS_EX_NOACTIVATE | Native.WS_EX_TOOLWINDOW);
             if (!o.IsVisible) o.Show();
             o.Place();
             // Stopping before Start restarts the countdown, so rapid repeats keep the notice up
@@ -447,9 +445,9 @@ namespace Fader.Ui
                 if (k == Key.Back) { _key.Mods = _key.Key = 0; Stop(true); return; }  // Backspace clears it
                 int mods = Hotkeys.Mods(Keyboard.Modifiers);
                 // A held Windows key adds its own bit.
-                if (Keyboard.IsKeyDown(Key.LWin) || Keyboard.IsKeyDown(Key.RWin)) mods |= 8;
+                if (Keyboard.IsKeyDown(Key.LWin) || Keyboard.IsKeyDown(Key.RWin)) mods |= Native.MOD_WIN;
                 // Without a modifier only the function keys F1–F24 are accepted.
-                if (mods == 0 && ((int)k < 90 || (int)k > 113)) return;
+                if (mods == 0 && (k < Key.F1 || k > Key.F24)) return;
                 _key.Mods = mods;
                 // Stored as a Win32 virtual key, not a WPF Key value.
                 _key.Key = KeyInterop.VirtualKeyFromKey(k);

@@ -41,7 +41,7 @@ public sealed class Flyout : Window
         ShowInTaskbar = false;
         Topmost = true;
         ResizeMode = ResizeMode.NoResize;
-        Title = "Fader";
+        Title = Branding.Name;
         Width = 404;
         SizeToContent = SizeToContent.Height;
         FontFamily = new FontFamily("Segoe UI");

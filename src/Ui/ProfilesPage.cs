@@ -223,7 +223,7 @@ public sealed class ProfilesPage : LivePage
             // Id 0 marks a profile never saved, so deleting it just closes the editor with no
             // prompt and no store call.
             if (p.Id != 0 && MessageBox.Show(Window.GetWindow(this)!, $"Delete the profile \"{p.Name}\"? Rules that use it will stop doing anything.",
-                    "Fader", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
+                    Branding.Name, MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
             if (p.Id != 0) E.DeleteProfile(p.Id);
             _editing = null;
             App.ApplyHotkeys();

@@ -90,14 +90,14 @@ public sealed class SettingsPage : LivePage
 
     void Import()
     {
-        string path = Kit.AskOpen("Fader export", "json");
+        string path = Kit.AskOpen(Branding.Name + " export", "json");
         // A null path means the open dialog was cancelled, so nothing is asked or changed.
         if (path == null) return;
         try
         {
             if (MessageBox.Show(Window.GetWindow(this),
                     "Replace the profiles, rules, device names and remembered apps here with the ones in this file?",
-                    "Fader", MessageBoxButton.OKCancel) != MessageBoxResult.OK)
+                    Branding.Name, MessageBoxButton.OKCancel) != MessageBoxResult.OK)
                 return;
             // A null result means the file was read but is not a Fader export, which is different
             // from an I/O failure.
