@@ -83,7 +83,7 @@ public sealed class MainWindow : Window
         _app = new Grid { Background = Kit.Bg };
         _app.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(212) });
         _app.ColumnDefinitions.Add(new ColumnDefinition());
-        var divider = new System.Windows.Controls.Border { Width = 1, Background = Kit.Line, HorizontalAlignment = HorizontalAlignment.Right };
+        var divider = new Border { Width = 1, Background = Kit.Line, HorizontalAlignment = HorizontalAlignment.Right };
         _app.Children.Add(side);
         _app.Children.Add(divider);
         Grid.SetColumn(body, 1);
@@ -120,7 +120,7 @@ public sealed class MainWindow : Window
     /// <summary>The app's logo at the given size.</summary>
     public static UIElement Logo(double size)
     {
-        var image = new System.Windows.Controls.Image
+        var image = new Image
         {
             Width = size,
             Height = size,
@@ -193,10 +193,10 @@ public sealed class MainWindow : Window
         _currentKey = key;
         var page = _pages[key];
         _current = page;
-        var wrap = new System.Windows.Controls.Border { Padding = new Thickness(0, 0, 12, 26) };
+        var wrap = new Border { Padding = new Thickness(0, 0, 12, 26) };
         // A page can be shown only inside one parent, so it is taken out of the wrapper from its
         // previous showing before being wrapped again.
-        if (page.Parent is System.Windows.Controls.Border old) old.Child = null;
+        if (page.Parent is Border old) old.Child = null;
         wrap.Child = page;
         _scroll.Content = wrap;
         _scroll.ScrollToTop();

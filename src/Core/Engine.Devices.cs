@@ -738,9 +738,7 @@ public sealed partial class Engine
         // The known keys are replaced by the current ones, so sessions that ended are dropped and
         // their keys count as new if seen again.
         var arrived = now.Where(s => !_sessionKeys.Contains(s.Key)).ToList();
-        var keys = new HashSet<string>();
-        foreach (var k in now.Select(s => s.Key)) keys.Add(k);
-        _sessionKeys = keys;
+        _sessionKeys = [.. now.Select(s => s.Key)];
 
         foreach (var s in arrived)
         {

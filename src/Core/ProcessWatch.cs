@@ -101,9 +101,8 @@ public sealed class ProcessWatch : IDisposable
             return;
         }
 
-        // Announced only for the exe's first live pid. Non-short-circuit & is the same as && here,
-        // since both sides are bool.
-        if (set.Count == 1 & announce) Started?.Invoke(exe, pid);
+        // Announced only for the exe's first live pid.
+        if (set.Count == 1 && announce) Started?.Invoke(exe, pid);
     }
 
     private void Gone(string exe, int pid, Process p)
@@ -122,7 +121,7 @@ public sealed class ProcessWatch : IDisposable
         {
             // Other copies of the same exe are looked up by name and tracked silently. If one is
             // found, the exe stays open.
-            others = System.Diagnostics.Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe))
+            others = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe))
                 .Select(q => { var id = q.Id; q.Dispose(); return id; }).ToArray();
         }
         catch { others = []; }

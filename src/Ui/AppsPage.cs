@@ -55,10 +55,10 @@ public sealed class AppsPage : LivePage
 			var bar = new LevelBar { Value = a.Volume / 100.0, Muted = a.Muted, Width = 150, ShowMeter = false, VerticalAlignment = VerticalAlignment.Center };
 			bar.Moved += v =>
 			{
-				percent.Text = $"{(int)System.Math.Round(v * 100)}%";
+				percent.Text = $"{(int)Math.Round(v * 100)}%";
 				// The slider gives 0.0 to 1.0, so 0.456 is saved as 46, the same number the label
 				// shows.
-				E.SetAppVolume(a.Exe, (int)System.Math.Round(v * 100));
+				E.SetAppVolume(a.Exe, (int)Math.Round(v * 100));
 			};
 			// Bars is cleared at the start of every Render, so it only ever holds the sliders of
 			// the rows on screen.
@@ -126,7 +126,7 @@ public sealed class AppsPage : LivePage
 		var p = new Picker(150) { VerticalAlignment = VerticalAlignment.Center };
 		p.SetOptions(devices.Select((d, i) => (d.Name + (d.Connected ? "" : " (not connected)"), (long)i + 1))
 			.Prepend(("Default device", 0L)),
-			devices.FindIndex(d => d.Row.Id.Equals(current, System.StringComparison.OrdinalIgnoreCase)) + 1);
+			devices.FindIndex(d => d.Row.Id.Equals(current, StringComparison.OrdinalIgnoreCase)) + 1);
 		// Picking value 0 passes null to mean the default device; value 3, for example, maps back
 		// to devices[2].
 		p.Picked += v => pick(v == 0 ? null : devices[(int)v - 1].Row.Id);

@@ -65,7 +65,7 @@ namespace Fader.Ui
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(4),
                 MinWidth = width,
-                Child = new System.Windows.Controls.ScrollViewer { MaxHeight = 320, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _list }
+                Child = new ScrollViewer { MaxHeight = 320, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _list }
             };
             MouseLeftButtonUp += (_, _) => _popup.IsOpen = true;
         }
@@ -107,7 +107,7 @@ namespace Fader.Ui
         public Table(params (string header, double weight, bool right)[] cols)
         {
             _cols = cols;
-            foreach (var c in cols) ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(c.Item2, GridUnitType.Star) });
+            foreach (var c in cols) ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(c.weight, GridUnitType.Star) });
             SetRows(Array.Empty<string[]>());
         }
 
@@ -157,10 +157,9 @@ namespace Fader.Ui
                 for (int c = 0; c < _cols.Length && c < rows[r].Length; c++)
                 {
                     var cell = rows[r][c];
-                    var size = 12.5;
                     var brush = color != null ? color(r, c) : null;
                     brush ??= c == 0 ? Kit.Fg : Kit.Dim;
-                    var t = Kit.T(cell, size, brush, false, wrap);
+                    var t = Kit.T(cell, 12.5, brush, false, wrap);
                     // Text over a clickable row must not take the mouse, or the hover and click
                     // would miss when the pointer is on the text.
                     t.IsHitTestVisible = click == null;  // inside the row's own hit target
@@ -352,7 +351,7 @@ namespace Fader.Ui
             _title.MaxWidth = 330;
             _sub.MaxWidth = 330;
             stack.Children.Add(_bar);
-            var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var row = new StackPanel { Orientation = Orientation.Horizontal };
             row.Children.Add(_tile);
             row.Children.Add(stack);
             Content = new Border

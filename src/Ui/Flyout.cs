@@ -244,7 +244,7 @@ public sealed class Flyout : Window
         tools.Children.Add(Kit.MuteBtn(input, d.Muted, () => { engine.SetDeviceMute(d.Row.Id, !d.Muted); Refresh(); }));
 
         // Click the device to make it the default.
-        var btn = new DockPanel { Background = Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Hand,
+        var btn = new DockPanel { Background = Brushes.Transparent, Cursor = Cursors.Hand,
             ToolTip = d.IsDefault ? "The default device" : "Click to make this the default" };
         DockPanel.SetDock(glyph, Dock.Left);
         DockPanel.SetDock(tools, Dock.Right);
@@ -256,7 +256,7 @@ public sealed class Flyout : Window
             var check = Kit.Glyph(Icons.Check, 11, Kit.Accent);
             check.Margin = new Thickness(6, 1, 0, 0);
             DockPanel.SetDock(check, Dock.Right);
-            check.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            check.HorizontalAlignment = HorizontalAlignment.Left;
             var nameRow = new StackPanel { Orientation = Orientation.Horizontal };
             nameRow.Children.Add(name);
             nameRow.Children.Add(check);
@@ -374,7 +374,7 @@ public sealed class Flyout : Window
         {
             Background = Kit.Panel, BorderBrush = Kit.Line, BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(8), Padding = new Thickness(6, 9, 10, 9),
-            Margin = new Thickness(0, 0, 6, 6), Cursor = System.Windows.Input.Cursors.Hand, Child = row
+            Margin = new Thickness(0, 0, 6, 6), Cursor = Cursors.Hand, Child = row
         };
         card.MouseEnter += (_, _) => card.Background = Kit.Panel2;
         card.MouseLeave += (_, _) => card.Background = Kit.Panel;

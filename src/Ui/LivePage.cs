@@ -23,7 +23,7 @@ public abstract class LivePage : PageBase
   /// The page counts as busy while a level bar is being dragged or a text or hotkey box has focus.
   /// Redrawing then would replace the control under the user's hand.
   /// </summary>
-  public bool Busy => System.Linq.Enumerable.Any(Bars, b => b.Dragging) || (IsKeyboardFocusWithin && Keyboard.FocusedElement is TextBox or HotkeyBox);
+  public bool Busy => Bars.Any(b => b.Dragging) || (IsKeyboardFocusWithin && Keyboard.FocusedElement is TextBox or HotkeyBox);
 
   public override void Shown()
   {
@@ -89,7 +89,7 @@ public sealed class DevicesPage : LivePage
     // empty name falls back to Windows' name.
     nick.LostKeyboardFocus += (_, _) => { var text = nick.Text.Trim(); if (text != row.Nick) { row.Nick = text; E.SaveRow(row); } };
     // A device that is default for both ordinary use and calls shows plain "Default".
-    var state = !view.Connected ? "Not connected" : view.IsDefault && view.IsCalls ? "Default" : view.IsDefault ? "Default" : view.IsCalls ? "Default for calls" : "Connected";
+    var state = !view.Connected ? "Not connected" : view.IsDefault ? "Default" : view.IsCalls ? "Default for calls" : "Connected";
     var info = T($"{row.Name}   ·   {state}" + (view.Connected ? $"   ·   {view.Volume}%{(view.Muted ? ", muted" : "")}" : ""),
       12, view.IsDefault ? Accent : Dim);
     info.VerticalAlignment = VerticalAlignment.Center;
@@ -116,7 +116,7 @@ public sealed class DevicesPage : LivePage
     var lockBox = Number(row.LockVolume >= 0 ? row.LockVolume : Math.Max(view.Volume, 0), 0, 100, v => { if (row.LockVolume >= 0) E.SetLock(row.Id, v); }, width: 56);
     // Turning the lock on takes the box's number. Unticking, or text that does not parse, sends
     // -1, which clears the lock.
-    var lockTick = Tick("Keep its volume at", row.LockVolume >= 0, on => { int v; E.SetLock(row.Id, on && int.TryParse(lockBox.Text, out v) ? v : -1); });
+    var lockTick = Tick("Keep its volume at", row.LockVolume >= 0, on => E.SetLock(row.Id, on && int.TryParse(lockBox.Text, out var v) ? v : -1));
     lockTick.Margin = new Thickness(0, 0, 6, 0);
     lockTick.ToolTip = "Volume lock: if another program changes this device's volume, Fader puts it back.";
     var controls = new List<object>

@@ -56,7 +56,7 @@ public sealed class ProfilesPage : LivePage
             _editing = p;
             Render();
         });
-        var undo = Kit.Btn($"Put it back how it was", () => { E.Undo(); Render(); }, ghost: true);
+        var undo = Kit.Btn("Put it back how it was", () => { E.Undo(); Render(); }, ghost: true);
         // Undo is only enabled when there is something to put back.
         undo.IsEnabled = E.CanUndo;
 
@@ -166,7 +166,7 @@ public sealed class ProfilesPage : LivePage
         // A snapshot again: Remove inside the loop would break enumeration of p.Apps.
         foreach (var app in p.Apps.ToList())
         {
-            // Volume can be stored below zero, presumably as "not set"; the box shows 0 for it.
+            // A volume of -1 leaves the app's level as it is; the box shows 0 for it.
             var vol = Kit.Number(Math.Max(app.Volume, 0), 0, 100, v => app.Volume = v, 56);
             var mute = LivePage.Tick("Muted", app.Muted == true, on => app.Muted = on);
             mute.Margin = new Thickness(0);

@@ -16,7 +16,7 @@ public sealed class ShortcutsPage : LivePage
 	{
 		// Before any hotkeys are registered, App.Keys is null and the page shows no warnings.
 		var refused = App.Keys?.Refused ?? new HashSet<string>();
-		var clashes = App.Keys?.Clashes ?? new List<(string, string)>();
+		var clashes = App.Keys?.Clashes ?? new List<(string First, string Second)>();
 
 		UIElement Shortcut(string action, string label, Hotkey key, Action saved)
 		{
@@ -33,11 +33,11 @@ public sealed class ShortcutsPage : LivePage
 				note = "Another program already uses this combination, so it will not work. Choose a different one.";
 			else
 			{
-				// Item2 is the action that lost the clash and Item1 the one holding the
-				// combination; a default tuple has a null Item1, meaning no clash.
-				var clash = clashes.FirstOrDefault(c => c.Item2 == action);
-				note = clash.Item1 != null
-				? "Already used for \"" + E.ActionLabel(clash.Item1) + "\"; this one is not registered."
+				// Second is the action that lost the clash and First the one holding the
+				// combination; a default tuple has a null First, meaning no clash.
+				var clash = clashes.FirstOrDefault(c => c.Second == action);
+				note = clash.First != null
+				? "Already used for \"" + E.ActionLabel(clash.First) + "\"; this one is not registered."
 				: action == "ptt" && key.Set && !E.Cfg.PushToTalk
 					? "Only used while push to talk is switched on."
 					: "";
@@ -46,7 +46,7 @@ public sealed class ShortcutsPage : LivePage
 			{
 				// That informational push-to-talk note uses the faint colour; refusals and clashes
 				// use the warning colour.
-				var hint = Kit.T(note, 12, action == "ptt" && !refused.Contains(action) && clashes.All(c => c.Item2 != action) ? Kit.Faint : Kit.Watch, false, true);
+				var hint = Kit.T(note, 12, action == "ptt" && !refused.Contains(action) && clashes.All(c => c.Second != action) ? Kit.Faint : Kit.Watch, false, true);
 				hint.Margin = new Thickness(12, 0, 0, 0);
 				hint.VerticalAlignment = VerticalAlignment.Center;
 				hint.MaxWidth = 420;
