@@ -222,12 +222,12 @@ public sealed partial class Engine
     public List<(string, int, int, bool)> Shortcuts()
     {
         var list = new List<(string, int, int, bool)>();
-        foreach (var (action, _, flag) in Actions.All)
+        foreach (var (action, _, repeats) in Actions.All)
         {
             var key = Cfg.Key(action);
             // The push-to-talk key is offered only while push to talk is on.
             if (key is { Set: true } && (action != "ptt" || Cfg.PushToTalk))
-                list.Add((action, key.Mods, key.Key, flag));
+                list.Add((action, key.Mods, key.Key, repeats));
         }
         foreach (var row in _rows.Values.Where(r => r.Key.Set))
             list.Add(("device:" + row.Id, row.Key.Mods, row.Key.Key, false));
