@@ -178,11 +178,9 @@ public sealed partial class Engine
         foreach (var (id, (volume, muted)) in snap.Devices)
         {
             if (Live(id) is not { } d) continue;
-            if (Fmt.Pct(d.Volume) != volume)
-            {
-                // A locked device keeps its lock; its mute is still put back below.
-                if (!(_rows.TryGetValue(id, out var row) && row.LockVolume >= 0)) Audio.SetVolume(id, volume / 100f);
-            }
+            // A locked device keeps its lock; its mute is still put back below.
+            if (Fmt.Pct(d.Volume) != volume && !(_rows.TryGetValue(id, out var row) && row.LockVolume >= 0))
+                Audio.SetVolume(id, volume / 100f);
             // Through SetDeviceMute so Fader's record of what it muted stays right.
             if (d.Muted != muted) SetDeviceMute(id, muted);
         }
